@@ -89,8 +89,7 @@ namespace Torritix.Toad.SSMSAddin
                 // The resolve handlers are hooked before any configuration or menu types are
                 // touched, so the dependent assemblies can be found beside the add-in rather than
                 // only in the host's probing paths.
-                CommunicationAssemblyLoader.AttachToDomain_AssemblyResolve();
-                SSMSAddinCoreAssemblyLoader.AttachToDomain_AssemblyResolve();
+                SSMSAddinAssemblyLoader.AttachToDomain_AssemblyResolve();
 
                 Assembly asm = Assembly.GetExecutingAssembly();
                 Module module_self = asm.GetModules()[0];
@@ -111,10 +110,10 @@ namespace Torritix.Toad.SSMSAddin
 
         private void InitializeAndThrowIfCant()
         {
-            // Only the Torritix and DBA menus are prepared, so these two keys are the only ones
+            // Only the Server and Database menus are prepared, so these two keys are the only ones
             // the object explorer receives.
-            _dicenumStreamMenuXamls[EnumTorritixMenus.Torritix] = TorritixSubmenuItem.PrepareXaml(EnumTorritixMenus.Torritix, AddinEnvironment.AddinMenusPath);
-            _dicenumStreamMenuXamls[EnumTorritixMenus.DBA] = TorritixSubmenuItem.PrepareXaml(EnumTorritixMenus.DBA, AddinEnvironment.AddinMenusPath);
+            _dicenumStreamMenuXamls[EnumTorritixMenus.Server] = TorritixSubmenuItem.PrepareXaml(EnumTorritixMenus.Server, AddinEnvironment.AddinMenusPath);
+            _dicenumStreamMenuXamls[EnumTorritixMenus.Database] = TorritixSubmenuItem.PrepareXaml(EnumTorritixMenus.Database, AddinEnvironment.AddinMenusPath);
         }
 
         private readonly string[] _anavigatableURNs_DB = { "Server/DatabasesFolder", "Server/SystemDatabasesFolder", "Server/DatabaseSnapshotsFolder" };

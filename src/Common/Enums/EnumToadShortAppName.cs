@@ -1,0 +1,7 @@
+namespace Torritix.Common.Enums
+{
+    public enum EnumToadShortAppName
+    {
+        Launcher
+    }
+}

@@ -1,0 +1,9 @@
+namespace Torritix.Toad.SSMSAddin.Enums
+{
+    public enum EnumSSMSAddinEdition
+    {
+        _Undefined,
+
+        SSMS
+    }
+}
