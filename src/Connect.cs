@@ -86,7 +86,7 @@ namespace Torritix.Toad.SSMSAddin
                 // dereference _iaddinLoader.
                 _iaddinLoader.InitSessionUI(dte, aingun, application);
 
-                // The resolve handlers are hooked before any configuration or menu types are
+                // The resolve handler is hooked once, before any configuration or menu types are
                 // touched, so the dependent assemblies can be found beside the add-in rather than
                 // only in the host's probing paths.
                 SSMSAddinAssemblyLoader.AttachToDomain_AssemblyResolve();

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-
 using System.Windows.Forms;
 using System.Windows.Threading;
 using EnvDTE;
@@ -11,6 +10,7 @@ using Microsoft.SqlServer.Management.SqlStudio.Explorer;
 using Microsoft.SqlServer.Management.UI.VSIntegration;
 using Torritix.Common.Threading;
 using Torritix.Toad.SSMSAddin.Addin;
+using Torritix.Toad.Interprocess;
 using Torritix.Toad.SSMSAddin.Communication;
 using Xunit;
 
@@ -114,6 +114,24 @@ namespace Torritix.Toad.SSMSAddin.Tests
 
             Assert.True(handled);
             Assert.Equal(new[] { "Launcher Professional 1.0" }, launches);
+        }
+
+        [Fact]
+        public void StartToad_StartsNothing_WhileNotAllowed()
+        {
+            string installPath = AddinEnvironment.AddinInstallPath;
+            ToadSingletonServicesHelper.AllowedToStartToadProcess = false;
+            AddinEnvironment.AddinInstallPath = Path.Combine(installPath, "no launcher here");
+            try
+            {
+                // A start would throw: there is no launcher to start.
+                ToadStarter.StartToad();
+            }
+            finally
+            {
+                ToadSingletonServicesHelper.AllowedToStartToadProcess = true;
+                AddinEnvironment.AddinInstallPath = installPath;
+            }
         }
 
         [Fact]
