@@ -49,9 +49,9 @@ namespace Torritix.Toad.SSMSAddin
             var vContextService = (ContextService)vObjectExplorerService.Container.Components.Cast<System.ComponentModel.Component>().
                                     First(componentPar => (componentPar is ContextService));
 
-            var vNavigationContextProviderr = vContextService.ObjectExplorerContext;
+            var vNavigationContextProvider = vContextService.ObjectExplorerContext;
 
-            this._navigationContextProviderShadow = new NavigationContextProviderShadow(vNavigationContextProviderr);
+            this._navigationContextProviderShadow = new NavigationContextProviderShadow(vNavigationContextProvider);
             
             // Both handlers must be attached after _idicenumContextMenus is set, since they index
             // into it.

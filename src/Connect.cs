@@ -77,14 +77,14 @@ namespace Torritix.Toad.SSMSAddin
             // resolution. SSMSAddinAssemblyLoader throws on a second attach.
             if (_enumSSMSAddinEdition == EnumSSMSAddinEdition._Undefined)
             {
-                AddIn aingun = (AddIn)addInInst;
+                AddIn addInInstance = (AddIn)addInInst;
 
                 _enumSSMSAddinEdition = EnumSSMSAddinEdition.SSMS;
                 _iaddinLoader = new AddinLoader();
                 // The loader must be initialized here, before OnStartupComplete calls
                 // LoadSessionUI and OnDisconnection calls UnloadSessionUI. Both of those
                 // dereference _iaddinLoader.
-                _iaddinLoader.InitSessionUI(dte, aingun, application);
+                _iaddinLoader.InitSessionUI(dte, addInInstance, application);
 
                 // The resolve handler is hooked once, before any configuration or menu types are
                 // touched, so the dependent assemblies can be found beside the add-in rather than
@@ -95,11 +95,11 @@ namespace Torritix.Toad.SSMSAddin
                 Module module_self = asm.GetModules()[0];
                 // This is the full path of the add-in DLL. Its directory becomes the install path,
                 // and the configuration section is loaded from the file itself.
-                string sModules__ProgFilePath = module_self.FullyQualifiedName;
+                string sAddinDllFilePath = module_self.FullyQualifiedName;
                 AddinEnvironment.AddinMainAssemblyName = Assembly.GetExecutingAssembly().GetName().Name;
-                AddinEnvironment.AddinInstallPath = Path.GetDirectoryName(sModules__ProgFilePath);
+                AddinEnvironment.AddinInstallPath = Path.GetDirectoryName(sAddinDllFilePath);
 
-                SSMSAddinConfigurationSection configSection = SSMSAddinConfigurationSection.Load(sModules__ProgFilePath);
+                SSMSAddinConfigurationSection configSection = SSMSAddinConfigurationSection.Load(sAddinDllFilePath);
                 ToadStarter.ToadAppId = new Torritix.Common.Map.ToadAppId { App = Torritix.Common.Enums.EnumToadShortAppName.Launcher, Identity = Torritix.Common.Map.AppIdentity.ConvertToAppIdentity(configSection.ToadEdition), Version = configSection.ToadShortVersion };
 
                 // Runs last because it reads AddinEnvironment.AddinMenusPath, which depends on the
@@ -492,11 +492,11 @@ namespace Torritix.Toad.SSMSAddin
                 command_LaunchToad = _dte.Commands.AddNamedCommand(_addInInstance, CommandName_LaunchToad, "Launch Toad", "Launch Toad process", true, 0, ref akeywords, (int)vsCommandStatus.vsCommandStatusEnabled + (int)vsCommandStatus.vsCommandStatusSupported);
             }
 
-            CommandBars csharpBars = (CommandBars)_dte.CommandBars;
-            CommandBar commandBar_CommANDDsetup=csharpBars["Tools"];
+            CommandBars commandBars = (CommandBars)_dte.CommandBars;
+            CommandBar commandBar_Tools=commandBars["Tools"];
 
             // The control is kept so that UnloadSessionUI can remove exactly this menu entry.
-            _commandBarControl = (CommandBarControl)command_LaunchToad.AddControl(commandBar_CommANDDsetup, this.FindIndexToEmbedCommand(commandBar_CommANDDsetup.Controls));
+            _commandBarControl = (CommandBarControl)command_LaunchToad.AddControl(commandBar_Tools, this.FindIndexToEmbedCommand(commandBar_Tools.Controls));
         }
 
         public void UnloadSessionUI()
