@@ -65,8 +65,7 @@ namespace Torritix.Toad.SSMSAddin
 
             try
             {
-                var vINavigationContextProviderr = sender;
-                var vINavigationContext = vINavigationContextProviderr.CurrentContext;
+                var vINavigationContext = sender.CurrentContext;
 
                 if (vINavigationContext != null)
                 {
@@ -149,7 +148,7 @@ namespace Torritix.Toad.SSMSAddin
                         {
                             bool vbDBsMenuFind = false;
 
-                            // DEV: check if this node is a top node of DBs <URNIndex_DB.Server_DatabasesFolder> and etc
+                            // Checks if this node is a top node of DBs <URNIndex_DB.Server_DatabasesFolder> and etc
                             if (inodeInformationPar.UrnPath == sURNDatabasesPar)
                             {
                                 var vinavigatableItem = (INavigableItem)iserviceProviderPar.GetService(typeof(INavigableItem));
@@ -157,39 +156,37 @@ namespace Torritix.Toad.SSMSAddin
 
                                 var vINavigableItemDBsClosed = vviNavigableItems.ToArray();
 
-                                // DEV: check if this node has <NavigatableURN_Server_Database> child
+                                // Checks if this node has <NavigatableURN_Server_Database> child
                                 vbDBsMenuFind = vINavigableItemDBsClosed.Any(inavigatableItemDBPar => funcCheckAndAddDbMenuIfNeed(inavigatableItemDBPar.Context, NavigatableURN_Server_Database));
                             }
 
                             return vbDBsMenuFind;
                         };
 
-                        var vIExplorerHierarchyNodes_NodeInformations_Array = vIExplorerHierarchyNodes_NodeInformations.ToArray();
-
                         // Direct database nodes are tried first; each folder pass below runs only
                         // when nothing earlier added a menu, so one update adds at most one
                         // submenu.
                         var vbFindMenuIfNeed =
-                            vIExplorerHierarchyNodes_NodeInformations_Array.Any(vIExplorerHierarchyNodePar => funcCheckAndAddDbMenuIfNeed(vIExplorerHierarchyNodePar.NodeInformation, NavigatableURN_Server_Database));
+                            vIExplorerHierarchyNodes_NodeInformations.Any(vIExplorerHierarchyNodePar => funcCheckAndAddDbMenuIfNeed(vIExplorerHierarchyNodePar.NodeInformation, NavigatableURN_Server_Database));
                             
                         if (!vbFindMenuIfNeed)
                         {
                             vbFindMenuIfNeed = 
-                                vIExplorerHierarchyNodes_NodeInformations_Array.Any(vIExplorerHierarchyNodePar => 
+                                vIExplorerHierarchyNodes_NodeInformations.Any(vIExplorerHierarchyNodePar => 
                                     funcCheckDBsAndAddDBMenuIfNeed(vIExplorerHierarchyNodePar.NodeInformation, vIExplorerHierarchyNodePar.ServiceProvider, this._anavigatableURNs_DB[(int)URNIndex_DB.Server_DatabasesFolder]));
                         }
 
                         if (!vbFindMenuIfNeed)
                         {
                             vbFindMenuIfNeed =
-                                vIExplorerHierarchyNodes_NodeInformations_Array.Any(vIExplorerHierarchyNodePar =>
+                                vIExplorerHierarchyNodes_NodeInformations.Any(vIExplorerHierarchyNodePar =>
                                     funcCheckDBsAndAddDBMenuIfNeed(vIExplorerHierarchyNodePar.NodeInformation, vIExplorerHierarchyNodePar.ServiceProvider, this._anavigatableURNs_DB[(int)URNIndex_DB.Server_DatabaseSnapshotsFolder]));
                         }
 
                         if (!vbFindMenuIfNeed)
                         {
                             vbFindMenuIfNeed =
-                                vIExplorerHierarchyNodes_NodeInformations_Array.Any(vIExplorerHierarchyNodePar =>
+                                vIExplorerHierarchyNodes_NodeInformations.Any(vIExplorerHierarchyNodePar =>
                                     funcCheckDBsAndAddDBMenuIfNeed(vIExplorerHierarchyNodePar.NodeInformation, vIExplorerHierarchyNodePar.ServiceProvider, this._anavigatableURNs_DB[(int)URNIndex_DB.Server_SystemDatabasesFolder]));
                         }
                     }

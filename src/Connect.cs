@@ -96,7 +96,7 @@ namespace Torritix.Toad.SSMSAddin
                 // This is the full path of the add-in DLL. Its directory becomes the install path,
                 // and the configuration section is loaded from the file itself.
                 string sAddinDllFilePath = module_self.FullyQualifiedName;
-                AddinEnvironment.AddinMainAssemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                AddinEnvironment.AddinMainAssemblyName = asm.GetName().Name;
                 AddinEnvironment.AddinInstallPath = Path.GetDirectoryName(sAddinDllFilePath);
 
                 SSMSAddinConfigurationSection configSection = SSMSAddinConfigurationSection.Load(sAddinDllFilePath);
@@ -160,9 +160,8 @@ namespace Torritix.Toad.SSMSAddin
                 // so the Tools menu exists by then.
                 _iaddinLoader.LoadSessionUI();
 
-                IAddinObjectExplorer _iaddinObjectExplorer = null;
-                _iaddinObjectExplorer = new AddinObjectExplorer(_enumSSMSAddinEdition);
-                _iaddinObjectExplorer.Initialize(_dicenumStreamMenuXamls);
+                IAddinObjectExplorer iaddinObjectExplorer = new AddinObjectExplorer(_enumSSMSAddinEdition);
+                iaddinObjectExplorer.Initialize(_dicenumStreamMenuXamls);
             }
             catch (Exception excp)
             {
@@ -424,7 +423,7 @@ namespace Torritix.Toad.SSMSAddin
         /// host passes in only when the add-in's ProgID equals the type's full name, because the
         /// command is registered as ProgID + ".LaunchToad".
         /// </summary>
-        private static string FullCommandName_LaunchToad = string.Join(".", new string[] { typeof(Connect).ToString(), "LaunchToad" });
+        private static string FullCommandName_LaunchToad = string.Join(".", new string[] { typeof(Connect).ToString(), AddinLoader.CommandName_LaunchToad });
         private const string NavigatableURN_Server_Database = "Server/Database";
 
         public void QueryStatus(string commandName, vsCommandStatusTextWanted neededText, ref vsCommandStatus status, ref object commandText)
@@ -433,7 +432,7 @@ namespace Torritix.Toad.SSMSAddin
             // query, leaves the status unchanged.
             if (neededText == vsCommandStatusTextWanted.vsCommandStatusTextWantedNone
                 && commandName == FullCommandName_LaunchToad)
-                status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled + (int)vsCommandStatus.vsCommandStatusSupported;
+                status = vsCommandStatus.vsCommandStatusEnabled + (int)vsCommandStatus.vsCommandStatusSupported;
         }
 
         public void Exec(string commandName, vsCommandExecOption executeOption, ref object varIn, ref object varOut, ref bool handled)
@@ -454,7 +453,7 @@ namespace Torritix.Toad.SSMSAddin
 
         #region Fields
 
-        private Torritix.Toad.SSMSAddin.Enums.EnumSSMSAddinEdition _enumSSMSAddinEdition;
+        private EnumSSMSAddinEdition _enumSSMSAddinEdition;
         private IAddinLoader _iaddinLoader;
 
         #endregion // Fields
@@ -468,7 +467,7 @@ namespace Torritix.Toad.SSMSAddin
         {
             _dte = dte;
             _addInInstance = addInInstance;
-            _applicationObject = ((DTE2)(oApplicationParam));
+            _applicationObject = (DTE2)oApplicationParam;
         }
 
         public void LoadSessionUI()
